@@ -9,7 +9,6 @@ using BelveTia.Instance.Utility;
 using Microsoft.Web.Administration;
 using Microsoft.Win32;
 using System.Diagnostics;
-using BelveTia.XmlTransformer;
 using log4net;
 using System.Xml;
 using System.Xml.Xsl;
@@ -355,21 +354,20 @@ namespace BelveTia.Instance.Utility
                 {
                     if (String.Compare((string)elem["description"], ExtensionName, StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        // The first matching description decides the result. No match returns
-                        // false.
-                        return (bool)elem["allowed"];
+                        // The first matching description decides the result. No match counts
+                        // as disabled.
+                        return !(bool)elem["allowed"];
                     }
                 }
             }
-            return false;
+            return true;
         }
 
         public void EnableDotNet()
         {
-            // IsExtensionDisabled returns the entry's allowed value, so a true result here means
-            // the extension is already allowed and nothing needs to be done. It also returns false
-            // when no entry exists, so in that case the method returns early and never reaches the
-            // branch that adds entries.
+            // IsExtensionDisabled is false only when an entry already allows the extension, and
+            // then nothing needs to be done. With no entry it is true, so the branch that adds
+            // entries is reached.
             if (!IsExtensionDisabled("ASP.NET v4.0.30319"))
             {
                 return;
