@@ -37,6 +37,37 @@ namespace BelveTia.CustomActions.Tests
             return doc;
         }
 
+        /// <summary>
+        /// Runs one custom action through the msiexec stand-in on a package of the given
+        /// PROPERTY=value lines, and returns what it printed.
+        /// </summary>
+        public string Run(string action, params string[] package)
+        {
+            string packageFile = this["package.txt"];
+            File.WriteAllLines(packageFile, package);
+            var info = new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", Runner, action, packageFile));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.EnvironmentVariables["BELVETIA_MACHINE"] = Folder;
+            using (var process = System.Diagnostics.Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        static readonly string Runner = Path.Combine(AppDomain.CurrentDomain.BaseDirectory
+            .Replace(Path.Combine("tests", "BelveTia.CustomActions.Tests"), Path.Combine("stubs", "MsiExec")), "msiexec.exe");
+
+        /// <summary>A property's value as the run printed it when the session closed, or null.</summary>
+        public static string Property(string output, string name)
+        {
+            string properties = output.Substring(output.LastIndexOf("Properties:"));
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(properties, "^  " + name + "=(.*)$", System.Text.RegularExpressions.RegexOptions.Multiline);
+            return m.Success ? m.Groups[1].Value : null;
+        }
+
         static string FindRepository()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
