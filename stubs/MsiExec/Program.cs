@@ -5,11 +5,13 @@
 //   mono msiexec.exe <CustomAction> <package> [PROPERTY=value ...]
 // A deferred or rollback action gets its CustomActionData from the property named after it, as
 // msiexec hands it over. The machine folder is BELVETIA_MACHINE (default: ./machine), made from
-// the seed beside this program when it does not exist.
+// the seed beside this program when it does not exist. The SQL Server stand-in runs on
+// 127.0.0.1:1433 while the action runs.
 using System;
 using System.IO;
 using System.Reflection;
 using BelveTia.CustomActions;
+using BelveTia.Stubs.SqlServer;
 using Microsoft.Deployment.WindowsInstaller;
 
 namespace BelveTia.Stubs
@@ -31,7 +33,18 @@ namespace BelveTia.Stubs
             Environment.SetEnvironmentVariable("BELVETIA_MACHINE", machine);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(machine, "registry"));
 
+            TdsServer sqlServer = null;
+            try
+            {
+                sqlServer = new TdsServer(new SqlState(machine));
+            }
+            catch (System.Net.Sockets.SocketException ex)
+            {
+                Console.Error.WriteLine("The SQL Server stand-in did not start: {0}", ex.Message);
+            }
+
             ActionResult result;
+            using (sqlServer)
             using (Session session = Installer.OpenPackage(args[1], true))
             {
                 for (int i = 2; i < args.Length; i++)
