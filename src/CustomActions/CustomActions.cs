@@ -61,12 +61,12 @@ namespace BelveTia.CustomActions
                 string udlFile = Path.Combine(appTargetDir, "DbConnection.udl");
 
                 // Rollback undoes in this order: the database, then the IIS site, then the GAC
-                // entries. UseExisting and the service user id go along so the database step can
-                // tell what was created.
+                // entries. UseExisting and the service's full user id (DOMAIN\user, as the login was
+                // granted) go along so the database step can tell what was created.
                 SqlHelper.RemoveDatabase(
                     DbServerName,
                     DbNetLib, DbIntegratedSecurity, DbUsername,
-                    DbPassword, DatabaseName, UseExisting, BelveTiaUserId);
+                    DbPassword, DatabaseName, UseExisting, BelveTiaFullUserId);
 
 				// Remove website from IIS
 				IisWmiHelper iis = new IisWmiHelper();

@@ -856,7 +856,7 @@ namespace BelveTia.CustomActions
         }
 
         // these are the expected BelveTia tables
-        // it has 32
+        // it has 31
         private static string _SampleTableList = ",DataEntryLayoutFields,DataEntryLayouts,Groups,IssueAttachments,IssueCodeTables,IssueComments,IssueFields,IssueHistory,Issues,ProjectGroupLeads,Projects,ProjectUsers,ProvisionalAttachments,Resolutions,SiteBackupFrequencyCodes,SiteBackupRetentionCodes,SiteBackups,StatusCodes,SummaryFilters,SummaryLayoutFields,SummaryLayouts,UserGroups,Users,WorkflowActionAssignments,WorkflowActionPts,WorkflowActions,Workflows,WorkflowStateGroups,WorkflowStates,WorkflowStateTeamLeads,WorkflowStateValidations,";
 
         /// <summary>
@@ -890,9 +890,9 @@ namespace BelveTia.CustomActions
                         }
                     }
 
-                    // The test needs all 32 listed tables to be found; extra tables do not matter.
+                    // The test needs all 31 listed tables to be found; extra tables do not matter.
                     // This count has to change whenever _SampleTableList changes.
-                    if (tableCount == 32)
+                    if (tableCount == 31)
                         return true;
 
                     return false;

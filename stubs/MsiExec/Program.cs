@@ -4,7 +4,7 @@
 // log as it goes and every property when the session closes.
 //   mono msiexec.exe <CustomAction> <package> [PROPERTY=value ...]
 // A deferred or rollback action gets its CustomActionData from the property named after it, as
-// msiexec hands it over. The machine folder is BELVETIA_MACHINE (default: ./machine), made from
+// msiexec hands it over: formatted, so [PROPERTY] and [%ENVIRONMENT] references take their values. The machine folder is BELVETIA_MACHINE (default: ./machine), made from
 // the seed beside this program when it does not exist. The SQL Server stand-in runs on
 // 127.0.0.1:1433 while the action runs.
 using System;
@@ -52,12 +52,17 @@ namespace BelveTia.Stubs
                     int eq = args[i].IndexOf('=');
                     session[args[i].Substring(0, eq)] = args[i].Substring(eq + 1);
                 }
+                // A deferred action runs on a session of its own, in the package's run modes.
+                Session actionSession = session;
                 string data = session[args[0]];
                 if (data.Length != 0)
-                    session["CustomActionData"] = data;
+                {
+                    session["CustomActionData"] = session.Format(data);
+                    actionSession = Session.FromHandle(session.Handle, false);
+                }
                 try
                 {
-                    result = (ActionResult)action.Invoke(null, new object[] { session });
+                    result = (ActionResult)action.Invoke(null, new object[] { actionSession });
                 }
                 catch (TargetInvocationException ex)
                 {

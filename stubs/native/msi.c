@@ -1,14 +1,17 @@
 /* Stand-in for the Windows Installer (msi.dll), loaded by Mono for the real DTF as libmsi.so.
  * It holds what DTF calls for the custom actions: a session opened on a package, properties
  * (with the installer's buffer-size protocol), run modes, records, messages, the active database
- * and its views, and handles. A package is a text file: one PROPERTY=value a line, '#' lines are
+ * and its views, and handles. The session has the built-in property ComputerName. A package is a text file: one PROPERTY=value a line, '#' lines are
  * comments, and a line "@RunModes=Scheduled,Rollback" names the run modes the session runs in.
+ * The session starts in the immediate phase; the package's run modes take effect when the
+ * session is handed its CustomActionData, as when msiexec runs a deferred action of its script.
  * Log lines and user messages are printed; a message box is answered as OK would be. Each
  * statement a view executes is printed. Closing the session prints every property. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef uint16_t WCHAR;
 typedef unsigned int UINT;
@@ -32,7 +35,7 @@ typedef struct {
     int session;          /* DATABASE, VIEW: the session it belongs to */
     property *properties; /* SESSION */
     int count;
-    unsigned modes;
+    unsigned modes, script_modes;
     char *query;          /* VIEW */
     field *fields;        /* RECORD: fields[0..count] */
 } object;
@@ -134,6 +137,10 @@ UINT MsiOpenPackageEx(const WCHAR *path, UINT options, int *handle)
     if (!f) return ERROR_INSTALL_PACKAGE_OPEN_FAILED;
     int h = new_handle(SESSION);
     object *session = &handles[h];
+    char computer[256] = "";
+    gethostname(computer, sizeof computer - 1);
+    computer[strcspn(computer, ".")] = 0;
+    set_property(session, "ComputerName", computer);
     char line[65536];
     while (fgets(line, sizeof line, f)) {
         line[strcspn(line, "\r\n")] = 0;
@@ -143,7 +150,7 @@ UINT MsiOpenPackageEx(const WCHAR *path, UINT options, int *handle)
         if (strcmp(line, "@RunModes") == 0) {
             for (char *name = strtok(eq + 1, ", "); name; name = strtok(NULL, ", "))
                 for (unsigned m = 0; m < sizeof mode_names / sizeof *mode_names; m++)
-                    if (*mode_names[m] && strcmp(name, mode_names[m]) == 0) session->modes |= 1u << m;
+                    if (*mode_names[m] && strcmp(name, mode_names[m]) == 0) session->script_modes |= 1u << m;
         } else {
             set_property(session, line, eq + 1);
         }
@@ -170,6 +177,8 @@ UINT MsiSetProperty(int h, const WCHAR *name, const WCHAR *value)
     if (!name || !name[0]) return ERROR_INVALID_PARAMETER;
     char *key = to_utf8(name), *text = to_utf8(value);
     set_property(session, key, text);
+    if (strcmp(key, "CustomActionData") == 0)
+        session->modes = session->script_modes;
     free(key);
     free(text);
     return ERROR_SUCCESS;
@@ -272,23 +281,38 @@ static char *append(char *out, size_t *size, size_t *used, const char *text)
 }
 
 /* The record's text as the installer formats it: field 0 is a template whose [n] are replaced by
- * field n; without one, "1: a 2: b ...". */
-static char *format_record(object *record)
+ * field n and, with a session, [PROPERTY] by the property's value, [%NAME] by the environment
+ * variable's and [\x] by x; without a template, "1: a 2: b ...". */
+static char *format_record(object *record, object *session)
 {
     size_t size = 256, used = 0;
     char *out = malloc(size);
     out[0] = 0;
     if (record->fields[0].text) {
         for (const char *p = record->fields[0].text; *p; p++) {
+            const char *close = *p == '[' ? strchr(p + 1, ']') : NULL;
+            char name[512] = "";
+            if (close && close - p - 1 < (long)sizeof name) {
+                memcpy(name, p + 1, close - p - 1);
+                name[close - p - 1] = 0;
+            }
             char *end;
-            long n = *p == '[' ? strtol(p + 1, &end, 10) : -1;
-            if (*p == '[' && end != p + 1 && *end == ']' && n >= 0 && n <= record->count) {
+            long n = strtol(name, &end, 10);
+            if (close && name[0] && !*end && n >= 0 && n <= record->count)
                 out = append(out, &size, &used, field_text(&record->fields[n]));
-                p = end;
+            else if (close && name[0] == '\\' && name[1])
+                out = append(out, &size, &used, name + 1);
+            else if (close && name[0] == '%' && session)
+                out = append(out, &size, &used, getenv(name + 1) ? getenv(name + 1) : "");
+            else if (close && name[0] && session) {
+                property *value = find_property(session, name);
+                out = append(out, &size, &used, value ? value->value : "");
             } else {
                 char c[2] = { *p, 0 };
                 out = append(out, &size, &used, c);
+                continue;
             }
+            p = close;
         }
     } else {
         for (int i = 1; i <= record->count; i++) {
@@ -305,7 +329,7 @@ UINT MsiFormatRecord(int hInstall, int h, WCHAR *buffer, UINT *cch)
 {
     object *record = get(h, RECORD);
     if (!record) return ERROR_INVALID_HANDLE;
-    char *text = format_record(record);
+    char *text = format_record(record, get(hInstall, SESSION));
     UINT result = copy_out(text, buffer, cch);
     free(text);
     return result;
@@ -318,7 +342,7 @@ int MsiProcessMessage(int h, UINT type, int hRecord)
     object *record = get(hRecord, RECORD);
     if (!get(h, SESSION) || !record) return -1;
     UINT kind = type >> 24;
-    char *text = format_record(record);
+    char *text = format_record(record, NULL);
     printf("%s: %s\n", kind < sizeof names / sizeof *names ? names[kind] : "Message", text);
     fflush(stdout);
     free(text);

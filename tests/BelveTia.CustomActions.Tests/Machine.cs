@@ -57,7 +57,7 @@ namespace BelveTia.CustomActions.Tests
             }
         }
 
-        static readonly string Runner = Path.Combine(AppDomain.CurrentDomain.BaseDirectory
+        public static readonly string Runner = Path.Combine(AppDomain.CurrentDomain.BaseDirectory
             .Replace(Path.Combine("tests", "BelveTia.CustomActions.Tests"), Path.Combine("stubs", "MsiExec")), "msiexec.exe");
 
         /// <summary>A property's value as the run printed it when the session closed, or null.</summary>
