@@ -31,25 +31,15 @@ namespace Microsoft.Web.Administration
         internal void Save() { Document.Save(_File); }
 
         /// <summary>The element at a '/'-separated path under root, made when create is set.</summary>
-        internal XmlElement Element(XmlElement root, string path, bool create)
+        internal static XmlElement Element(XmlElement root, string path, bool create)
         {
             XmlElement e = root;
             foreach (string name in path.Split('/'))
             {
-                XmlElement child = null;
-                foreach (XmlNode n in e.ChildNodes)
-                    if (n is XmlElement && n.Name == name)
-                    {
-                        child = (XmlElement)n;
-                        break;
-                    }
-                if (child == null)
-                {
-                    if (!create)
-                        return null;
-                    child = (XmlElement)e.AppendChild(Document.CreateElement(name));
-                }
-                e = child;
+                XmlElement child = e[name];
+                if (child == null && !create)
+                    return null;
+                e = child ?? (XmlElement)e.AppendChild(e.OwnerDocument.CreateElement(name));
             }
             return e;
         }
@@ -162,13 +152,7 @@ namespace Microsoft.Web.Administration
         /// <summary>Always true here: collections hold the elements of their own file.</summary>
         public bool IsLocallyStored { get { return true; } }
 
-        internal XmlElement ChildXml(string name)
-        {
-            foreach (XmlNode n in Xml.ChildNodes)
-                if (n is XmlElement && n.Name == name)
-                    return (XmlElement)n;
-            return (XmlElement)Xml.AppendChild(Xml.OwnerDocument.CreateElement(name));
-        }
+        internal XmlElement ChildXml(string name) { return Configuration.Element(Xml, name, true); }
 
         public ConfigurationElement GetChildElement(string name) { return new ConfigurationElement(ChildXml(name), _SectionPath + "/" + name, null); }
 

@@ -26,7 +26,7 @@ namespace Microsoft.Web.Administration
 
         XmlElement HostElement(string name)
         {
-            return _AppHost.Element(_AppHost.Document.DocumentElement, "system.applicationHost/" + name, true);
+            return Configuration.Element(_AppHost.Document.DocumentElement, "system.applicationHost/" + name, true);
         }
 
         public IEnumerable<Site> Sites

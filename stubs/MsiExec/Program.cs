@@ -74,7 +74,8 @@ namespace BelveTia.Stubs
             return result == ActionResult.Failure ? 1 : 0;
         }
 
-        static void Copy(string from, string to)
+        /// <summary>Copies a folder: the seed into a new machine folder.</summary>
+        public static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))

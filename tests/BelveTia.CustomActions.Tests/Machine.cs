@@ -21,7 +21,7 @@ namespace BelveTia.CustomActions.Tests
 
         public Machine()
         {
-            Copy(Path.Combine(Repository, "stubs", "machine"), Folder);
+            BelveTia.Stubs.Program.Copy(Path.Combine(Repository, "stubs", "machine"), Folder);
             Environment.SetEnvironmentVariable("BELVETIA_MACHINE", Folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
         }
@@ -74,15 +74,6 @@ namespace BelveTia.CustomActions.Tests
             while (!Directory.Exists(Path.Combine(dir, "stubs", "machine")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             return dir;
-        }
-
-        static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         public void Dispose()
