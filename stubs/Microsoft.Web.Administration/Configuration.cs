@@ -154,7 +154,15 @@ namespace Microsoft.Web.Administration
 
         internal XmlElement ChildXml(string name) { return Configuration.Element(Xml, name, true); }
 
-        public ConfigurationElement GetChildElement(string name) { return new ConfigurationElement(ChildXml(name), _SectionPath + "/" + name, null); }
+        public ConfigurationElement GetChildElement(string name) { return new ConfigurationElement(ChildXml(name), _SectionPath + "/" + name, InheritedChild(name)); }
+
+        /// <summary>The child element of that name in the inherited element, as it stands.</summary>
+        ConfigurationElement InheritedChild(string name)
+        {
+            if (_Inherited == null)
+                return null;
+            return new ConfigurationElement(_Inherited.Xml[name] ?? _Inherited.Xml.OwnerDocument.CreateElement(name), _SectionPath + "/" + name, _Inherited.InheritedChild(name));
+        }
 
         public ConfigurationChildElementCollection ChildElements { get { return new ConfigurationChildElementCollection(this); } }
 

@@ -36,12 +36,12 @@ namespace BelveTia.CustomActions.Tests
             }
         }
 
-        static string Upgrade(Machine machine, bool integrated, string netLib)
+        static string Upgrade(Machine machine, bool integrated, string netLib, string mode = "Windows")
         {
             string folder = machine["sites/Old"];
             Directory.CreateDirectory(folder);
             string message;
-            new IisWmiHelper().DoCreateWebsite("1", false, "Old", folder, "HOST\\IUSR_BelveTia", "pw", 45, "Windows", out message);
+            new IisWmiHelper().DoCreateWebsite("1", false, "Old", folder, "HOST\\IUSR_BelveTia", "pw", 45, mode, out message);
             SqlHelper.UpdateDatalinkFile(Path.Combine(folder, "DbConnection.udl"), "DBHOST", "Tracker", integrated, "sa", "s3cret", netLib);
             return machine.Run("InitializeApplication", "PREVIOUSVERSIONINSTALLED=1", "WEBSITE_ID=1", "WEBSITE_VDIRNAME=Old",
                 "WEBSITE_COMBO=WEBSITE_ID", "WEBSITE_COMBO_Changed=WEBSITE_ID_Changed");
@@ -78,6 +78,27 @@ namespace BelveTia.CustomActions.Tests
                 Assert.Matches(@"^\{ UdlFiles: \[ ""[^""]+"",""[^""]+"" \] \}$", scheduledJobs);
                 Assert.Contains(@"""\/sites\/Old\/DbConnection.udl""", scheduledJobs);
                 Assert.Contains(@"""\/other\/DbConnection.udl""", scheduledJobs);
+            }
+        }
+
+        [Fact]
+        public void UpgradeOfAClassicAspInstanceReadsItsSettingsFromIis()
+        {
+            using (Machine machine = new Machine())
+            {
+                // Such a site's settings are IIS's: its authentication methods, and the ASP
+                // session's timeout.
+                Upgrade(machine, false, "Default", "Forms");
+                File.Delete(machine["sites/Old/web.config"]);
+                var host = machine.AppHost();
+                var location = (System.Xml.XmlElement)host.SelectSingleNode("//location[@path='Default Web Site/Old']/system.webServer");
+                location.InnerXml += "<asp><session timeout=\"00:35:00\" /></asp>";
+                host.Save(machine["applicationHost.config"]);
+                Assert.True(InstanceHelper.IsInstance3(machine["sites/Old"]));
+                string output = machine.Run("InitializeApplication", "PREVIOUSVERSIONINSTALLED=1", "WEBSITE_ID=1", "WEBSITE_VDIRNAME=Old");
+                Assert.Contains("Result: Success", output);
+                Assert.Equal("35", Machine.Property(output, "WEBSITE_SESSIONTIMEOUT"));
+                Assert.Equal("Forms", Machine.Property(output, "WEBSITE_AUTHENTICATIONMODE"));
             }
         }
 
