@@ -58,17 +58,13 @@ namespace Microsoft.Web.Administration
 
         public ConfigurationSection GetSection(string sectionPath) { return GetSection(sectionPath, null); }
 
-        public ConfigurationSection GetSection(string sectionPath, string locationPath)
-        {
-            XmlElement root = string.IsNullOrEmpty(locationPath) ? Document.DocumentElement : Location(locationPath, true);
-            return new ConfigurationSection(Element(root, sectionPath, true), sectionPath, InheritedSection(sectionPath, locationPath));
-        }
+        public ConfigurationSection GetSection(string sectionPath, string locationPath) { return Section(sectionPath, locationPath, true); }
 
-        /// <summary>The section at a path as it stands, without making anything.</summary>
-        ConfigurationSection ReadSection(string sectionPath, string locationPath)
+        /// <summary>The section at a path, made when create is set, else as it stands.</summary>
+        ConfigurationSection Section(string sectionPath, string locationPath, bool create)
         {
-            XmlElement root = string.IsNullOrEmpty(locationPath) ? Document.DocumentElement : Location(locationPath, false);
-            XmlElement e = root == null ? null : Element(root, sectionPath, false);
+            XmlElement root = string.IsNullOrEmpty(locationPath) ? Document.DocumentElement : Location(locationPath, create);
+            XmlElement e = root == null ? null : Element(root, sectionPath, create);
             return new ConfigurationSection(e ?? Document.CreateElement("unset"), sectionPath, InheritedSection(sectionPath, locationPath));
         }
 
@@ -76,12 +72,12 @@ namespace Microsoft.Web.Administration
         ConfigurationElement InheritedSection(string sectionPath, string locationPath)
         {
             if (_Parent != null)
-                return _Parent.ReadSection(sectionPath, _ParentLocation);
+                return _Parent.Section(sectionPath, _ParentLocation, false);
             if (string.IsNullOrEmpty(locationPath))
                 return null;
             string trimmed = locationPath.Trim('/');
             int slash = trimmed.LastIndexOf('/');
-            return ReadSection(sectionPath, slash < 0 ? null : trimmed.Substring(0, slash));
+            return Section(sectionPath, slash < 0 ? null : trimmed.Substring(0, slash), false);
         }
 
         public void RemoveLocationPath(string locationPath)
@@ -110,7 +106,7 @@ namespace Microsoft.Web.Administration
     public class ConfigurationElement
     {
         internal readonly XmlElement Xml;
-        readonly string _SectionPath;
+        internal readonly string _SectionPath;
         readonly ConfigurationElement _Inherited;
 
         internal ConfigurationElement(XmlElement e, string sectionPath, ConfigurationElement inherited)
@@ -180,9 +176,7 @@ namespace Microsoft.Web.Administration
 
     public class ConfigurationElementCollection : ConfigurationElement, IEnumerable<ConfigurationElement>
     {
-        readonly string _Path;
-
-        internal ConfigurationElementCollection(XmlElement e, string path) : base(e, path, null) { _Path = path; }
+        internal ConfigurationElementCollection(XmlElement e, string path) : base(e, path, null) { }
 
         List<XmlElement> Items()
         {
@@ -195,9 +189,9 @@ namespace Microsoft.Web.Administration
 
         public int Count { get { return Items().Count; } }
 
-        public ConfigurationElement this[int index] { get { return new ConfigurationElement(Items()[index], _Path, null); } }
+        public ConfigurationElement this[int index] { get { return new ConfigurationElement(Items()[index], _SectionPath, null); } }
 
-        public ConfigurationElement CreateElement(string elementName) { return new ConfigurationElement(Xml.OwnerDocument.CreateElement(elementName), _Path, null); }
+        public ConfigurationElement CreateElement(string elementName) { return new ConfigurationElement(Xml.OwnerDocument.CreateElement(elementName), _SectionPath, null); }
 
         public void Add(ConfigurationElement element) { Xml.AppendChild(element.Xml); }
 
@@ -206,7 +200,7 @@ namespace Microsoft.Web.Administration
         public IEnumerator<ConfigurationElement> GetEnumerator()
         {
             foreach (XmlElement e in Items())
-                yield return new ConfigurationElement(e, _Path, null);
+                yield return new ConfigurationElement(e, _SectionPath, null);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
