@@ -4,9 +4,10 @@
 // log as it goes and every property when the session closes.
 //   mono msiexec.exe <CustomAction> <package> [PROPERTY=value ...]
 // A deferred or rollback action gets its CustomActionData from the property named after it, as
-// msiexec hands it over: formatted, so [PROPERTY] and [%ENVIRONMENT] references take their values. The machine folder is BELVETIA_MACHINE (default: ./machine), made from
-// the seed beside this program when it does not exist. The SQL Server stand-in runs on
-// 127.0.0.1:1433 while the action runs.
+// msiexec hands it over: formatted, so [PROPERTY] and [%ENVIRONMENT] references take their
+// values. The machine folder is BELVETIA_MACHINE (default: ./machine), made from the seed beside
+// this program when it does not exist. The SQL Server stand-in runs on 127.0.0.1:1433 while the
+// action runs.
 using System;
 using System.IO;
 using System.Reflection;
