@@ -283,9 +283,7 @@ namespace BelveTia.Stubs.SqlServer
             XmlElement login = Find(_Doc.DocumentElement, "login", name);
             if (error != null || login == null)
                 return error ?? new SqlError(15007, 16, string.Format("'{0}' is not a valid login or you do not have permission.", name));
-            if (Find(login, "role", m.Groups[2].Value) == null)
-                Add(login, "role", m.Groups[2].Value);
-            return null;
+            return AddRole(login, m.Groups[2].Value);
         }
 
         SqlError AddDatabaseRole(Statement s, Match m)
@@ -295,8 +293,14 @@ namespace BelveTia.Stubs.SqlServer
             XmlElement user = Find(Find(_Doc.DocumentElement, "database", s.Database), "user", name);
             if (error != null || user == null)
                 return error ?? new SqlError(15410, 11, string.Format("User or role '{0}' does not exist in this database.", name));
-            if (Find(user, "role", m.Groups[1].Value) == null)
-                Add(user, "role", m.Groups[1].Value);
+            return AddRole(user, m.Groups[1].Value);
+        }
+
+        /// <summary>Makes a login or a user a member of a role, once.</summary>
+        SqlError AddRole(XmlElement member, string role)
+        {
+            if (Find(member, "role", role) == null)
+                Add(member, "role", role);
             return null;
         }
 

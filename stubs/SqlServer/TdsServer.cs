@@ -70,13 +70,7 @@ namespace BelveTia.Stubs.SqlServer
                         if (type == PreLogin)
                             WritePreLogin(reply);
                         else if (type == Login7)
-                        {
                             session = Login(message, reply);
-                            Send(stream, reply, session == null ? 4096 : session.PacketSize);
-                            if (session == null)
-                                return;
-                            continue;
-                        }
                         else if (session == null)
                             return;
                         else if (type == SqlBatch || type == Rpc)
@@ -84,6 +78,8 @@ namespace BelveTia.Stubs.SqlServer
                         else
                             reply.Done(0, 0, 0);
                         Send(stream, reply, session == null ? 4096 : session.PacketSize);
+                        if (type == Login7 && session == null)
+                            return;
                     }
                 }
             }
