@@ -669,7 +669,7 @@ namespace BelveTia.CustomActions
                             sb.Append(ch.ToString());
                         } else
                         {
-                            sb.AppendFormat("\\u%{0:x4}", (int)ch);
+                            sb.AppendFormat("\\u{0:x4}", (int)ch);
                         }
                         break;
                 }

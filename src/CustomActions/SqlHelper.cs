@@ -117,9 +117,8 @@ namespace BelveTia.CustomActions
 						// MustNotExist branch below lowercases both sides so that it also catches
 						// a name differing only by case.
 						cmd.CommandText = "if exists(select * from sys.databases where name = @dbn) select cast(1 as bit) as DbExists else select cast(0 as bit) as DbExists";
-						// The parameter is VarChar(50), but ValidateDatabaseName allows names up
-						// to 123 characters.
-						cmd.Parameters.Add("@dbn", SqlDbType.VarChar, 50);
+						// The parameter is VarChar(128), as long as a database name can be.
+						cmd.Parameters.Add("@dbn", SqlDbType.VarChar, 128);
 						cmd.Parameters["@dbn"].Value = DatabaseName;
 						if (!(bool)cmd.ExecuteScalar())
 						{
@@ -157,7 +156,7 @@ namespace BelveTia.CustomActions
 						// existing "Foo" blocks the new name "foo" even on a case-sensitive
 						// server.
 						cmd.CommandText = "if (select dbid from master.dbo.sysdatabases where lower(name) = lower(@dbn)) is not null select cast(1 as bit) as DbExists else select cast(0 as bit) as DbExists";
-						cmd.Parameters.Add("@dbn", SqlDbType.VarChar, 50);
+						cmd.Parameters.Add("@dbn", SqlDbType.VarChar, 128);
 						cmd.Parameters["@dbn"].Value = DatabaseName;
 
 						if ((bool)cmd.ExecuteScalar())
@@ -344,13 +343,15 @@ namespace BelveTia.CustomActions
 					"if exists(select * from dbo.sysusers where name = @userName) execute sp_revokedbaccess @userName", conn)
 					{ Parameters = { new SqlParameter("@userName", userName) } }
 					.ExecuteNonQuery();
-				// Both statements are guarded by the database user's name, and the first one
-				// removes that user. As a result this second guard only passes if removal failed
-				// to delete the row, so the login is normally left on the server.
+				// The first statement removes the database user, so the login is guarded by its
+				// own row on the server.
 				new SqlCommand(
-					"if exists(select * from dbo.sysusers where name = @userName) execute sp_revokelogin @loginName", conn)
-					{ Parameters = { new SqlParameter("@userName", userName), new SqlParameter("@loginName", BelveTiaUserId) } }
+					"if exists(select * from master.dbo.syslogins where name = @loginName) execute sp_revokelogin @loginName", conn)
+					{ Parameters = { new SqlParameter("@loginName", BelveTiaUserId) } }
 					.ExecuteNonQuery();
+				// The pool would keep this connection open in the database, and a DROP DATABASE
+				// after it would fail as in use.
+				SqlConnection.ClearPool(conn);
 			}
 		}
 
@@ -372,7 +373,7 @@ namespace BelveTia.CustomActions
 			string userName = BelveTiaFullUserId.Split('\\')[1];
 			
 			// The connection uses the target database, so sysusers and the role procedures below
-			// apply to that database. sp_grantlogin and sp_addsrvrolemember act server-wide.
+			// apply to that database. sp_grantlogin acts server-wide.
 			using (SqlConnection conn = new SqlConnection(BuildConnectionString(SqlServerName,
 					NetworkLibrary, UseWindowsIntegratedSecurity, UserName, Password, DatabaseName)))
 			{
@@ -413,12 +414,6 @@ namespace BelveTia.CustomActions
 					"    set @Sql = 'exec sp_grantdbaccess ' + quotename(@loginName, '''') + ', ' + quotename(@userName, '''') " +
 					"exec(@Sql)", conn)
 					{ Parameters = { new SqlParameter("@userName", userName), new SqlParameter("@loginName", BelveTiaFullUserId) } }
-					.ExecuteNonQuery();
-				// The service login is made a server sysadmin, in addition to the database roles
-				// below.
-				new SqlCommand(
-					"exec sp_addsrvrolemember @loginName, 'sysadmin'", conn)
-					{ Parameters = { new SqlParameter("@loginName", BelveTiaFullUserId) } }
 					.ExecuteNonQuery();
 				new SqlCommand(
 					"exec sp_addrolemember 'db_datareader', @userName", conn)
@@ -760,10 +755,9 @@ namespace BelveTia.CustomActions
 			string[] sqlStatements = SqlScript.Split(new string[]{"\r\n"}, StringSplitOptions.None);
 
 			string sql = string.Empty;
-			// tmpLineNum records the index of the last GO that ended a batch, and error messages
-			// report it as the line number. It starts at 1 and restarts at 1 on every pass, not at
-			// StartingIndex.
-			int tmpLineNum = 1;
+			// tmpLineNum records the 1-based line number of the script where the current batch
+			// starts, and error messages report it as the line number.
+			int tmpLineNum = StartingIndex + 1;
 
 			// split the script into single statements
 			for (int lineNum = StartingIndex ; lineNum < sqlStatements.Length ; lineNum++)
@@ -817,7 +811,7 @@ namespace BelveTia.CustomActions
 						sql = string.Empty;
 						// The batch text is cleared only when no switch happens. After a switch
 						// the next pass starts from an empty batch anyway.
-						tmpLineNum = lineNum;
+						tmpLineNum = lineNum + 2;
 					}
 				}
 			}

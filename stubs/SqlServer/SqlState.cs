@@ -2,6 +2,7 @@
 // rows, logins with their server roles, each database's users and role members) lives in sql.xml
 // of the machine folder. It understands the statements that SqlHelper sends and those in the
 // shipped Schema.sql and DefaultData.sql, and no more; every answer is computed from the state.
+// As SQL Server does, it refuses to drop a database that an open connection is in.
 // The sysadmin login and its password come from the settings BELVETIA_SQL_LOGIN (default "sa")
 // and BELVETIA_SQL_PASSWORD (default "BelveTia-sa1").
 using System;
@@ -45,6 +46,8 @@ namespace BelveTia.Stubs.SqlServer
         readonly XmlDocument _Doc = new XmlDocument();
         readonly string _SysadminLogin = Environment.GetEnvironmentVariable("BELVETIA_SQL_LOGIN") ?? "sa";
         readonly string _SysadminPassword = Environment.GetEnvironmentVariable("BELVETIA_SQL_PASSWORD") ?? "BelveTia-sa1";
+        /// <summary>How many open connections each database has, by its name.</summary>
+        readonly Dictionary<string, int> _Sessions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         readonly List<KeyValuePair<Regex, Func<Statement, Match, SqlError>>> _Statements = new List<KeyValuePair<Regex, Func<Statement, Match, SqlError>>>();
 
         /// <summary>One statement being run: who runs it, where, and what it returns.</summary>
@@ -77,7 +80,7 @@ namespace BelveTia.Stubs.SqlServer
             On(@"^if \(select dbid from master\.dbo\.sysdatabases where lower\(name\) = lower\((@\w+)\)\) is not null" + bit, DatabaseExists);
             On(@"^if db_id\((@\w+)\) is not null" + bit, DatabaseExists);
             On(@"^exec sp_tables @table_type='''TABLE'''$", Tables);
-            On(@"^if exists\(select \* from dbo\.sysusers where name = (@\w+)\) execute (sp_revokedbaccess|sp_revokelogin) (@\w+)$", RevokeIfUser);
+            On(@"^if exists\(select \* from (dbo\.sysusers|master\.dbo\.syslogins) where name = (@\w+)\) execute (sp_revokedbaccess|sp_revokelogin) (@\w+)$", RevokeIfFound);
             On(@"^exec sp_grantlogin (@\w+)$", (s, m) => GrantLogin(s, s.Parameter(m.Groups[1].Value)));
             On(@"^declare @MajorVersion int set @MajorVersion = convert\(int, substring\(convert\(\[varchar\]\(50\), SERVERPROPERTY\('productversion'\)\), 1, " +
                 @"charindex\('\.', convert\(\[varchar\]\(50\), SERVERPROPERTY\('productversion'\)\)\) - 1\)\) declare @Sql \[varchar\]\(512\) " +
@@ -85,7 +88,6 @@ namespace BelveTia.Stubs.SqlServer
                 @"else set @Sql = 'exec sp_grantdbaccess ' \+ quotename\(\2, ''''\) \+ ', ' \+ quotename\(\1, ''''\) exec\(@Sql\)$", CreateUserForVersion);
             On(@"^create user \[(.+)\] for login \[(.+)\] with default_schema = dbo$", (s, m) => CreateUser(s, m.Groups[1].Value.Replace("]]", "]"), m.Groups[2].Value.Replace("]]", "]")));
             On(@"^exec sp_grantdbaccess '(.+)', '(.+)'$", (s, m) => CreateUser(s, m.Groups[2].Value.Replace("''", "'"), m.Groups[1].Value.Replace("''", "'")));
-            On(@"^exec sp_addsrvrolemember (@\w+), '(\w+)'$", AddServerRole);
             On(@"^exec sp_addrolemember '(\w+)', (@\w+)$", AddDatabaseRole);
             On(@"^DROP DATABASE \[(.+)\]$", DropDatabase);
             On(@"^CREATE DATABASE \[(\w+)\]$", CreateDatabase);
@@ -135,7 +137,20 @@ namespace BelveTia.Stubs.SqlServer
                 if (db == null || (!IsSysadmin(login) && db.GetAttribute("name") != "master" && UserOfLogin(db, login) == null))
                     return new SqlError(4060, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database));
                 database = db.GetAttribute("name");
+                int open;
+                _Sessions.TryGetValue(database, out open);
+                _Sessions[database] = open + 1;
                 return null;
+            }
+        }
+
+        /// <summary>A connection that logged in to the database has closed.</summary>
+        public void Logout(string database)
+        {
+            lock (_Doc)
+            {
+                _Sessions[database]--;
+                System.Threading.Monitor.PulseAll(_Doc);
             }
         }
 
@@ -205,16 +220,18 @@ namespace BelveTia.Stubs.SqlServer
             return null;
         }
 
-        SqlError RevokeIfUser(Statement s, Match m)
+        /// <summary>A revoke guarded by a user of this database, or by a login of the server.</summary>
+        SqlError RevokeIfFound(Statement s, Match m)
         {
             XmlElement db = Find(_Doc.DocumentElement, "database", s.Database);
-            if (Find(db, "user", s.Parameter(m.Groups[1].Value) ?? "") == null)
+            bool byLogin = m.Groups[1].Value.EndsWith("syslogins", StringComparison.OrdinalIgnoreCase);
+            if (Find(byLogin ? _Doc.DocumentElement : db, byLogin ? "login" : "user", s.Parameter(m.Groups[2].Value) ?? "") == null)
                 return null;
             SqlError error = Change(s);
-            string name = s.Parameter(m.Groups[3].Value) ?? "";
+            string name = s.Parameter(m.Groups[4].Value) ?? "";
             if (error != null)
                 return error;
-            if (m.Groups[2].Value.Equals("sp_revokedbaccess", StringComparison.OrdinalIgnoreCase))
+            if (m.Groups[3].Value.Equals("sp_revokedbaccess", StringComparison.OrdinalIgnoreCase))
             {
                 XmlElement user = Find(db, "user", name);
                 if (user == null)
@@ -276,16 +293,6 @@ namespace BelveTia.Stubs.SqlServer
             return null;
         }
 
-        SqlError AddServerRole(Statement s, Match m)
-        {
-            SqlError error = Change(s);
-            string name = s.Parameter(m.Groups[1].Value) ?? "";
-            XmlElement login = Find(_Doc.DocumentElement, "login", name);
-            if (error != null || login == null)
-                return error ?? new SqlError(15007, 16, string.Format("'{0}' is not a valid login or you do not have permission.", name));
-            return AddRole(login, m.Groups[2].Value);
-        }
-
         SqlError AddDatabaseRole(Statement s, Match m)
         {
             SqlError error = Change(s);
@@ -296,7 +303,7 @@ namespace BelveTia.Stubs.SqlServer
             return AddRole(user, m.Groups[1].Value);
         }
 
-        /// <summary>Makes a login or a user a member of a role, once.</summary>
+        /// <summary>Makes a user a member of a role, once.</summary>
         SqlError AddRole(XmlElement member, string role)
         {
             if (Find(member, "role", role) == null)
@@ -311,6 +318,12 @@ namespace BelveTia.Stubs.SqlServer
             XmlElement db = Find(_Doc.DocumentElement, "database", name);
             if (error != null || db == null || name.Equals("master", StringComparison.OrdinalIgnoreCase))
                 return error ?? new SqlError(3701, 11, string.Format("Cannot drop the database '{0}', because it does not exist or you do not have permission.", name));
+            // A connection the client has just closed may not have been seen to end yet.
+            int open;
+            for (int wait = 0; _Sessions.TryGetValue(name, out open) && open > 0 && wait < 5; wait++)
+                System.Threading.Monitor.Wait(_Doc, 100);
+            if (open > 0)
+                return new SqlError(3702, 16, string.Format("Cannot drop database \"{0}\" because it is currently in use.", name));
             _Doc.DocumentElement.RemoveChild(db);
             return null;
         }

@@ -85,6 +85,11 @@ namespace BelveTia.Stubs.SqlServer
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
+            finally
+            {
+                if (session != null)
+                    _State.Logout(session.Database);
+            }
         }
 
         static byte[] ReadMessage(Stream stream, out byte type)

@@ -25,7 +25,9 @@ namespace BelveTia.CustomActions.Tests
                 Assert.True(iis.DoCreateWebsite("1", false, "Old", machine["elsewhere"], "HOST\\IUSR_BelveTia", "pw", 20, "Forms", out message));
                 Assert.False(iis.ValidateVDir("1", false, "old", false, out error));
                 Assert.Equal("Specified virtual directory exists!", error);
-                Assert.False(iis.ValidateVDir("1", false, "Old", true, out error));
+                Assert.True(iis.ValidateVDir("1", false, "Old", true, out error));
+                Directory.CreateDirectory(machine["wwwroot/Plain"]);
+                Assert.False(iis.ValidateVDir("1", false, "Plain", false, out error));
                 Assert.Contains("would overwrite an actual directory", error);
                 Assert.True(iis.ValidateVDir("1", false, "RMT", true, out error));
                 Assert.Equal(string.Empty, error);

@@ -65,7 +65,7 @@ namespace BelveTia.CustomActions.Tests
                 Assert.Equal(2, sql.SelectNodes("//database[@name='RMT']/table[@name='StatusCodes']/row").Count);
                 Assert.Equal(3, DatabaseUser(machine).SelectNodes("role").Count);
                 Assert.Equal(FullUserId, DatabaseUser(machine).Attributes["login"].Value);
-                Assert.NotNull(sql.SelectSingleNode("//login[@name='" + FullUserId + "']/role[@name='sysadmin']"));
+                Assert.Null(sql.SelectSingleNode("//login[@name='" + FullUserId + "']/role"));
                 Assert.True(File.Exists(machine["wwwroot/RMT/DbConnection.udl"]));
                 Assert.Contains("SeBatchLogonRight", File.ReadAllText(machine["rights.txt"]));
                 Assert.Equal(5, File.ReadAllLines(machine["rights.txt"]).Length);
@@ -146,6 +146,7 @@ namespace BelveTia.CustomActions.Tests
                 Assert.Contains("Result: Success", output);
                 Assert.Contains("Info: BelveTiaFullUserId: " + FullUserId, output);
                 Assert.Null(DatabaseUser(machine));
+                Assert.Null(Xml(machine["sql.xml"]).SelectSingleNode("//login[@name='" + FullUserId + "']"));
                 Assert.Null(machine.AppHost().SelectSingleNode("//application[@path='/RMT']"));
                 Assert.Null(machine.AppHost().SelectSingleNode("//applicationPools/add[@name='BelveTia']"));
                 Assert.Empty(Gac(machine));

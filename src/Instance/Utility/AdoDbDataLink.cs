@@ -54,8 +54,8 @@ namespace BelveTia.Instance.Utility
 			SqlServerName = ConnectionStringManipulator.ProcessParameters(RawConnectionString, ConnectionStringManipulator.ProcessType.ExtractParameter, new string[] {"Data Source"}, string.Empty);
 			if (string.IsNullOrEmpty(SqlServerName))
 			{
-				// When Data Source is empty, the server name falls back to Initial Catalog.
-				SqlServerName = ConnectionStringManipulator.ProcessParameters(RawConnectionString, ConnectionStringManipulator.ProcessType.ExtractParameter, new string[] {"Initial Catalog"}, string.Empty);
+				// When Data Source is empty, the server name falls back to its aliases.
+				SqlServerName = ConnectionStringManipulator.ProcessParameters(RawConnectionString, ConnectionStringManipulator.ProcessType.ExtractParameter, new string[] {"Server", "Address", "Addr"}, string.Empty);
 			}
 			// Network library codes are turned into display names. Any other value, or none at
 			// all, gives "Default".
@@ -94,8 +94,9 @@ namespace BelveTia.Instance.Utility
 				{
 					FileInfo fi = new FileInfo(Filename);
 					// The cache entry is reused only while the file's last write time is
-					// unchanged. Any edit to the data link file forces a fresh read.
-					if ((DateTime)CachedConnectionsLastWrite[Filename] != fi.LastWriteTime)
+					// unchanged. Any edit to the data link file, or a timestamp not yet stored,
+					// forces a fresh read.
+					if (!fi.LastWriteTime.Equals(CachedConnectionsLastWrite[Filename]))
 					{
 						lock (CachedConnections.SyncRoot)
 						{

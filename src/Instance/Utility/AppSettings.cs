@@ -61,9 +61,9 @@ namespace BelveTia.Instance.Utility
             // A null name is treated as the empty key, so it can only match add elements whose key
             // attribute is present but empty.
             string Key = SettingName ?? string.Empty;
-            // "//add" searches the whole document, not only this appSettings node. The first
-            // element with a matching key wins, and the key match is case-sensitive.
-            foreach (XmlNode Node in AppSettingsNode.SelectNodes("//add"))
+            // Only the add elements of this appSettings node are searched. The first element
+            // with a matching key wins, and the key match is case-sensitive.
+            foreach (XmlNode Node in AppSettingsNode.SelectNodes("add"))
             {
                 XmlElement Element = Node as XmlElement;
                 if (Element != null && Element.HasAttribute("key") && Element.GetAttribute("key") == Key)
@@ -93,8 +93,7 @@ namespace BelveTia.Instance.Utility
             }
             if (Exists(AppSettingsNode, SettingName))
             {
-                // FindSetting runs a second time here to get the node to remove. If the match sits
-                // outside this appSettings node, RemoveChild throws.
+                // FindSetting runs a second time here to get the node to remove.
                 AppSettingsNode.RemoveChild(FindSetting(AppSettingsNode, SettingName));
 				ConfigDoc.Save(GetConfigFilename());
 			}

@@ -484,7 +484,7 @@ namespace BelveTia.Instance.Utility
             {
                 if (String.Compare(b.Protocol, "http", StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    BindingInfo = b.BindingInformation;
+                    BindingInfo = b.Protocol + ":" + b.BindingInformation;
                     break;
                 }
             }
@@ -495,7 +495,7 @@ namespace BelveTia.Instance.Utility
                 {
                     if (String.Compare(b.Protocol, "https", StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        BindingInfo = b.BindingInformation;
+                        BindingInfo = b.Protocol + ":" + b.BindingInformation;
                         break;
                     }
                 }
@@ -600,8 +600,9 @@ namespace BelveTia.Instance.Utility
                         return false;
                     }
                 }
-                // otherwise, make sure we aren't overwriting an existing folder of the same name in the website
-                else if (Directory.Exists(Path.Combine(GetWebsitePath(mgr, WebsiteId), VDirName)))
+                // a new virtual directory goes into the website's folder of the same name (see GetDefaultTargetDir), so make
+                // sure we aren't overwriting an existing folder there
+                if (!VirtualDirectoryExists(mgr, WebsiteId, VDirName) && Directory.Exists(Path.Combine(GetWebsitePath(mgr, WebsiteId), VDirName)))
                 {
                     ErrorDetails = "Specified virtual directory is invalid (would overwrite an actual directory)!";
                     return false;
@@ -1029,23 +1030,25 @@ namespace BelveTia.Instance.Utility
 
         private string GetUrl(bool RootDir,string VDirName,string[] Bindings)
         {
-            string protocol = Bindings[1];
-            string hostname = Bindings[2];
+            // Bindings is "scheme:address:port:host", as GetHttpBinding gives it.
+            string scheme = Bindings[0].ToLowerInvariant();
+            string protocol = Bindings[2];
+            string hostname = Bindings[3];
             if (String.IsNullOrEmpty(hostname))
             {
                 hostname = "localhost";
             }
-            if (!String.IsNullOrEmpty(protocol) && String.Compare(protocol, "80", StringComparison.OrdinalIgnoreCase) != 0)
+            if (!String.IsNullOrEmpty(protocol) && String.Compare(protocol, scheme == "https" ? "443" : "80", StringComparison.OrdinalIgnoreCase) != 0)
             {
                 hostname = hostname + ":" + protocol;
             }
             if (RootDir)
             {
-                return string.Format("http://{0}", hostname);
+                return string.Format("{0}://{1}", scheme, hostname);
             }
             else
             {
-                return string.Format("http://{0}/{1}", hostname, VDirName);
+                return string.Format("{0}://{1}/{2}", scheme, hostname, VDirName);
             }
         }
 
