@@ -57,9 +57,6 @@ namespace BelveTia.CustomActions
 				// Log that we are being called
 				session.Message(InstallMessage.User, new Record(new object[] { "Rollback configure application" }));
 
-                // The path is built here, but the rollback steps below do not use it.
-                string udlFile = Path.Combine(appTargetDir, "DbConnection.udl");
-
                 // Rollback undoes in this order: the database, then the IIS site, then the GAC
                 // entries. UseExisting and the service's full user id (DOMAIN\user, as the login was
                 // granted) go along so the database step can tell what was created.
@@ -115,7 +112,7 @@ namespace BelveTia.CustomActions
             // Repair relies on the connection file written by an earlier install. Without it there
             // is nothing to repair against, so the action fails before it touches the database or
             // the GAC.
-            if (!System.IO.File.Exists(Path.Combine(appTargetDir, "DbConnection.udl")))
+            if (!System.IO.File.Exists(udlFile))
             {
                 MsiMessageBox.Show(session, string.Format("DbConnection.udl file not found at {0}, cannot proceed with repair", appTargetDir));
                 return ActionResult.Failure;
@@ -123,16 +120,16 @@ namespace BelveTia.CustomActions
 
             // This stops repair from changing a database that the connection file points to but
             // that belongs to something else.
-            if (!SqlHelper.IsDatabaseAnBelveTiaDatabase(Path.Combine(appTargetDir, "DbConnection.udl")))
+            if (!SqlHelper.IsDatabaseAnBelveTiaDatabase(udlFile))
             {
-                MsiMessageBox.Show(session, string.Format("DbConnection.udl does not connect to an BelveTia database, cannot proceed with repair ({0})", Path.Combine(appTargetDir, "DbConnection.udl")));
+                MsiMessageBox.Show(session, string.Format("DbConnection.udl does not connect to an BelveTia database, cannot proceed with repair ({0})", udlFile));
                 return ActionResult.Failure;
             }
             
             string message;
             // The database must be repaired successfully before the GAC step runs. On failure the
             // GAC is left as it was.
-            if (!SqlHelper.RepairDatabase(Path.Combine(appTargetDir, "DbConnection.udl"), BelveTiaFullUserId, out message))
+            if (!SqlHelper.RepairDatabase(udlFile, BelveTiaFullUserId, out message))
             {
                 MsiMessageBox.Show(session, string.Format("Could not repair database connection: {0}", message));
                 return ActionResult.Failure;
@@ -418,10 +415,10 @@ namespace BelveTia.CustomActions
                 bool dbIntegratedSecurity;
                 string dbUsername, dbPassword;
                 bool useExistingDatabase;
-                string defaultBelveTiaUsers;
+                string belveTiaScheduledJobs;
                 IisWmiHelper iis = new IisWmiHelper();
 
-                string defaultBelveTiaService = string.Empty;
+                string defaultWebsiteId = string.Empty;
                 // APPLICATION_INITIALIZED is set to "1" only at the end of a run with no
                 // exception. A second call then skips this block, which avoids duplicate ComboBox
                 // rows and keeps any values the user has already edited. A run that threw leaves
@@ -431,7 +428,7 @@ namespace BelveTia.CustomActions
                     session.Log("InitializeApplication loading website dropdown");
 
                     // Fill the drop down list of existing websites
-                    var websites = iis.GetWebsites(out defaultBelveTiaService);
+                    var websites = iis.GetWebsites(out defaultWebsiteId);
                     foreach (var website in websites)
                     {
                         // Both combo properties get the same list of websites.
@@ -443,9 +440,9 @@ namespace BelveTia.CustomActions
                     {
                         session.Log("InitializeApplication setting up default configuration");
 
-                        // A fresh install targets the default service site under the "RMT" folder
+                        // A fresh install targets the default website under the "RMT" folder
                         // rather than the site root.
-                        WebsiteId = defaultBelveTiaService;
+                        WebsiteId = defaultWebsiteId;
                         WebsiteAtRoot = false;
                         WebsiteVDirName = @"RMT";
 
@@ -468,7 +465,7 @@ namespace BelveTia.CustomActions
                         
                         useExistingDatabase = false;
 
-                        defaultBelveTiaUsers = string.Empty;
+                        belveTiaScheduledJobs = string.Empty;
    
                     }
                     else
@@ -508,7 +505,7 @@ namespace BelveTia.CustomActions
                         string scheduledJobsKeyName = @"SOFTWARE\belveTia Ltd.\belveTia\Scheduled Jobs";
                         using (Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(scheduledJobsKeyName))
                         {
-                            List<string> urls = new List<string>();
+                            List<string> udlFiles = new List<string>();
 
                             // When the key is missing the list stays empty, and the result is "{
                             // UdlFiles: [  ] }".
@@ -524,11 +521,11 @@ namespace BelveTia.CustomActions
                                         // value. For example, "run.exe File
                                         // name=C:\a\DbConnection.udl" gives
                                         // "C:\a\DbConnection.udl".
-                                        string url = command.Substring(command.IndexOf(" File name=", StringComparison.OrdinalIgnoreCase) + " File name=".Length);
+                                        string udlFile = command.Substring(command.IndexOf(" File name=", StringComparison.OrdinalIgnoreCase) + " File name=".Length);
 
-                                        // only add this url if it has not been added before
-                                        if (!urls.Contains(url))
-                                            urls.Add(url);
+                                        // only add this file if it has not been added before
+                                        if (!udlFiles.Contains(udlFile))
+                                            udlFiles.Add(udlFile);
                                     }
                                 }
                             }
@@ -538,20 +535,20 @@ namespace BelveTia.CustomActions
                             StringBuilder sb = new StringBuilder();
                             sb.Append("{ UdlFiles: [ ");
                             bool first = true;
-                            foreach ( string url in urls )
+                            foreach ( string udlFile in udlFiles )
                                 {
                                     if ( ! first )
                                         sb.Append(",");
-                                    sb.Append(JsonEscape(url));
+                                    sb.Append(JsonEscape(udlFile));
                                     first = false;
                                 }
                             sb.Append(" ] }");
-                            defaultBelveTiaUsers = sb.ToString();
+                            belveTiaScheduledJobs = sb.ToString();
                         }
                     }
 
                     // Default BelveTia userid and domain
-                    string defaultBelveTiaService1 = "IUSR_BelveTia";
+                    string defaultBelveTiaUserId = "IUSR_BelveTia";
                     string belveTiaDomain, belveTiaIsLocalUser;
                     // The domain depends on the database server and the security mode chosen
                     // above, so this call must come after they are set.
@@ -594,11 +591,11 @@ namespace BelveTia.CustomActions
                     // Readers only compare against "1", so an empty string means a new database.
                     session[@"SQL_USE_EXISTING_DB"] = useExistingDatabase ? @"1" : string.Empty;
                     session[@"BELVETIA_DOMAIN"] = belveTiaDomain;
-                    session[@"BELVETIA_USERID"] = defaultBelveTiaService1;
-                    session[@"BELVETIA_FULLUSERID"] = belveTiaDomain + @"\" + defaultBelveTiaService1;
+                    session[@"BELVETIA_USERID"] = defaultBelveTiaUserId;
+                    session[@"BELVETIA_FULLUSERID"] = belveTiaDomain + @"\" + defaultBelveTiaUserId;
                     session[@"BELVETIA_PASSWORD"] = defaultBelveTiaPassword;
                     session[@"BELVETIA_ISLOCALUSER"] = belveTiaIsLocalUser;
-                    session[@"BELVETIA_SCHEDULEDJOBS"] = defaultBelveTiaUsers;
+                    session[@"BELVETIA_SCHEDULEDJOBS"] = belveTiaScheduledJobs;
                     // This is set last, so the guard above skips this block only after every value
                     // has been stored.
                     session[@"APPLICATION_INITIALIZED"] = "1";
@@ -610,7 +607,7 @@ namespace BelveTia.CustomActions
                             dbServerName, databaseName, dbIntegratedSecurity, dbUsername, "********", netLib, useExistingDatabase
                             );
                     session.Log("BELVETIA_DOMAIN: {0}\r\nBELVETIA_USERID: {1}\r\nBELVETIA_FULLUSERID: {2}\r\nBELVETIA_PASSWORD: {3}\r\nBELVETIA_ISLOCALUSER: {4}\r\n",
-                            belveTiaDomain, defaultBelveTiaService1, belveTiaDomain + @"\" + defaultBelveTiaService1, "********", belveTiaIsLocalUser);
+                            belveTiaDomain, defaultBelveTiaUserId, belveTiaDomain + @"\" + defaultBelveTiaUserId, "********", belveTiaIsLocalUser);
                 }
             }
             catch (Exception ex)
