@@ -147,7 +147,7 @@ namespace BelveTia.CustomActions
                 if (!ValidateDatabaseName(DatabaseName, out ErrorDetails))
 					return false;
 
-                using (SqlConnection conn = new SqlConnection(connectionString + string.Format("Initial catalog=master")))
+                using (SqlConnection conn = new SqlConnection(connectionString + "Initial catalog=master"))
 				{
 					conn.Open();
 					using (SqlCommand cmd = conn.CreateCommand())
@@ -309,7 +309,7 @@ namespace BelveTia.CustomActions
 				DbServerName,
 				DatabaseName, 
 				DbIntegratedSecurity ? "Integrated Security=SSPI;" : string.Format("User ID={0}; Password={1};", DbUserName, DbPassword),
-				GetNetworkLibray(NetLib));
+				GetNetworkLibrary(NetLib));
 
 			// The file is overwritten rather than appended, and written as UTF-16 with a
 			// byte-order mark, the encoding OLE DB data link files use.
@@ -617,7 +617,7 @@ namespace BelveTia.CustomActions
 				"{1}{2}",
 				SqlServerName,
 				UseWindowsIntegratedSecurity ? "Integrated Security=SSPI;" : string.Format("User ID={0}; Password={1};", UserName, Password),
-				GetNetworkLibray(NetworkLibrary));
+				GetNetworkLibrary(NetworkLibrary));
 		}
 
 		/// <summary>
@@ -642,7 +642,7 @@ namespace BelveTia.CustomActions
 				"{1}{2}",
 				SqlServerName,
 				UseWindowsIntegratedSecurity ? "Integrated Security=SSPI;" : string.Format("User ID={0}; Password={1};", UserName, Password),
-				GetNetworkLibray(NetworkLibrary),
+				GetNetworkLibrary(NetworkLibrary),
 				DatabaseName);
 		}
 
@@ -651,7 +651,7 @@ namespace BelveTia.CustomActions
 		/// </summary>
 		/// <param name="NetworkLibrary">The network library to use.</param>
 		/// <returns>The SQL Server API network library string.</returns>
-		private static string GetNetworkLibray(string NetworkLibrary)
+		private static string GetNetworkLibrary(string NetworkLibrary)
 		{
 			// A null, empty or "Default" value adds no Network Library keyword, leaving the choice
 			// to the client.
@@ -752,27 +752,27 @@ namespace BelveTia.CustomActions
 			SqlScript = SqlScript.Replace('\t', ' ');
 
 			// split the SQL by the lines
-			string[] sqlStatements = SqlScript.Split(new string[]{"\r\n"}, StringSplitOptions.None);
+			string[] sqlLines = SqlScript.Split(new string[]{"\r\n"}, StringSplitOptions.None);
 
 			string sql = string.Empty;
-			// tmpLineNum records the 1-based line number of the script where the current batch
+			// batchLineNum records the 1-based line number of the script where the current batch
 			// starts, and error messages report it as the line number.
-			int tmpLineNum = StartingIndex + 1;
+			int batchLineNum = StartingIndex + 1;
 
 			// split the script into single statements
-			for (int lineNum = StartingIndex ; lineNum < sqlStatements.Length ; lineNum++)
+			for (int lineNum = StartingIndex ; lineNum < sqlLines.Length ; lineNum++)
 			{
 				// Only lines starting exactly with "USE " and lines that are just GO, ignoring
 				// spaces, end a batch. A leading space before USE keeps it inside the SQL text.
 				// Lines are split on CRLF only, so a file with LF line endings becomes one single
 				// line.
-				if (!sqlStatements[lineNum].StartsWith("USE ", StringComparison.InvariantCultureIgnoreCase)
-					&& string.Compare(sqlStatements[lineNum].Trim(), "GO", StringComparison.InvariantCultureIgnoreCase) != 0)
+				if (!sqlLines[lineNum].StartsWith("USE ", StringComparison.InvariantCultureIgnoreCase)
+					&& string.Compare(sqlLines[lineNum].Trim(), "GO", StringComparison.InvariantCultureIgnoreCase) != 0)
 				{
 					// Whole-line comments are dropped but still add a newline. Trailing "--"
 					// comments remain in the SQL.
-					if (!sqlStatements[lineNum].StartsWith("--", StringComparison.InvariantCultureIgnoreCase))
-						sql += sqlStatements[lineNum];
+					if (!sqlLines[lineNum].StartsWith("--", StringComparison.InvariantCultureIgnoreCase))
+						sql += sqlLines[lineNum];
 					// Every kept line ends with a newline, so statements are not joined together
 					// across lines.
 					sql += Environment.NewLine;
@@ -790,11 +790,11 @@ namespace BelveTia.CustomActions
 							// exception message.
 							SqlConnectionStringBuilder safeConnectionString = new SqlConnectionStringBuilder(cn.ConnectionString);
 							safeConnectionString.Remove("Password");
-                            throw new ApplicationException(string.Format("Unexpected SQL error on line {0} of {1} : {2} ({3}) for {4}", tmpLineNum, NameOfScript, ex.Message, sql, safeConnectionString.ConnectionString), ex);
+                            throw new ApplicationException(string.Format("Unexpected SQL error on line {0} of {1} : {2} ({3}) for {4}", batchLineNum, NameOfScript, ex.Message, sql, safeConnectionString.ConnectionString), ex);
 						}
 					}
 
-					if (sqlStatements[lineNum].StartsWith("USE ", StringComparison.InvariantCultureIgnoreCase))
+					if (sqlLines[lineNum].StartsWith("USE ", StringComparison.InvariantCultureIgnoreCase))
 					{
 						ErrorDetails = string.Empty;
 						// Everything after "USE " is taken as the database name without any
@@ -802,7 +802,7 @@ namespace BelveTia.CustomActions
 						// appends that text unescaped as ";Database=".
 						return new SqlExecutionResult() {
 							Type = SqlExecutionResult.SqlExecutionResultType.SwitchConnection,
-							DatabaseName = sqlStatements[lineNum].Substring("USE ".Length),
+							DatabaseName = sqlLines[lineNum].Substring("USE ".Length),
 							NextLineIndex = lineNum + 1 };
 					}
 					else
@@ -811,7 +811,7 @@ namespace BelveTia.CustomActions
 						sql = string.Empty;
 						// The batch text is cleared only when no switch happens. After a switch
 						// the next pass starts from an empty batch anyway.
-						tmpLineNum = lineNum + 2;
+						batchLineNum = lineNum + 2;
 					}
 				}
 			}
@@ -825,7 +825,7 @@ namespace BelveTia.CustomActions
 				{
                     // Unlike the error message for a batch, this one does not include the
                     // connection string.
-                    throw new ApplicationException(string.Format("Unexpected SQL error on line {0} of {1} : {2} ({3})", tmpLineNum, NameOfScript, ex.Message, sql), ex);
+                    throw new ApplicationException(string.Format("Unexpected SQL error on line {0} of {1} : {2} ({3})", batchLineNum, NameOfScript, ex.Message, sql), ex);
 				}
 			}
 			ErrorDetails = string.Empty;
@@ -851,7 +851,7 @@ namespace BelveTia.CustomActions
 
         // these are the expected BelveTia tables
         // it has 31
-        private static string _SampleTableList = ",DataEntryLayoutFields,DataEntryLayouts,Groups,IssueAttachments,IssueCodeTables,IssueComments,IssueFields,IssueHistory,Issues,ProjectGroupLeads,Projects,ProjectUsers,ProvisionalAttachments,Resolutions,SiteBackupFrequencyCodes,SiteBackupRetentionCodes,SiteBackups,StatusCodes,SummaryFilters,SummaryLayoutFields,SummaryLayouts,UserGroups,Users,WorkflowActionAssignments,WorkflowActionPts,WorkflowActions,Workflows,WorkflowStateGroups,WorkflowStates,WorkflowStateTeamLeads,WorkflowStateValidations,";
+        private static string _ExpectedTableList = ",DataEntryLayoutFields,DataEntryLayouts,Groups,IssueAttachments,IssueCodeTables,IssueComments,IssueFields,IssueHistory,Issues,ProjectGroupLeads,Projects,ProjectUsers,ProvisionalAttachments,Resolutions,SiteBackupFrequencyCodes,SiteBackupRetentionCodes,SiteBackups,StatusCodes,SummaryFilters,SummaryLayoutFields,SummaryLayouts,UserGroups,Users,WorkflowActionAssignments,WorkflowActionPts,WorkflowActions,Workflows,WorkflowStateGroups,WorkflowStates,WorkflowStateTeamLeads,WorkflowStateValidations,";
 
         /// <summary>
         /// Determines if a SQL COnnection is on BelveTia database
@@ -878,14 +878,14 @@ namespace BelveTia.CustomActions
 
                         // Names are wrapped in commas so that only whole entries match, e.g.
                         // "Issue" does not match inside "Issues". The comparison ignores case.
-                        if (_SampleTableList.IndexOf(string.Format(",{0},", (string)row["TABLE_NAME"]), StringComparison.InvariantCultureIgnoreCase) != -1)
+                        if (_ExpectedTableList.IndexOf(string.Format(",{0},", (string)row["TABLE_NAME"]), StringComparison.InvariantCultureIgnoreCase) != -1)
                         {
                             tableCount++;
                         }
                     }
 
                     // The test needs all 31 listed tables to be found; extra tables do not matter.
-                    // This count has to change whenever _SampleTableList changes.
+                    // This count has to change whenever _ExpectedTableList changes.
                     if (tableCount == 31)
                         return true;
 
