@@ -34,9 +34,9 @@ namespace BelveTia.Instance.Utility
              return list;
         }
 
-        public bool GetWebsiteSessionTimeOutAndAuthenticationMode(bool PrevV4, string InstallPath, string WebsiteId, bool RootDir,string VDirName,ref int SessionTimeout,ref string AuthenticationMode)
+        public bool GetWebsiteSessionTimeOutAndAuthenticationMode(bool PreV4, string InstallPath, string WebsiteId, bool RootDir,string VDirName,ref int SessionTimeout,ref string AuthenticationMode)
         {
-            return DoGetWebsiteSessionTimeOutAndAuthenticationMode(PrevV4,WebsiteId, RootDir, VDirName, ref SessionTimeout, ref AuthenticationMode);
+            return DoGetWebsiteSessionTimeOutAndAuthenticationMode(PreV4,WebsiteId, RootDir, VDirName, ref SessionTimeout, ref AuthenticationMode);
         }
         public string GetBelveTiaApplicationVersion(string InstallPath)
         {
@@ -300,9 +300,9 @@ namespace BelveTia.Instance.Utility
                         mgr.CommitChanges();
                         // remove the app pool if no longer used
                         bool AppPoolFound = false;
-                        foreach (ApplicationPool pools in mgr.ApplicationPools)
+                        foreach (ApplicationPool pool in mgr.ApplicationPools)
                         {
-                            if (String.Compare(pools.Name, "BelveTia", StringComparison.OrdinalIgnoreCase) == 0)
+                            if (String.Compare(pool.Name, "BelveTia", StringComparison.OrdinalIgnoreCase) == 0)
                             {
                                 AppPoolFound = true;
                             }
@@ -631,7 +631,7 @@ namespace BelveTia.Instance.Utility
             }
         }
 
-        private bool DoGetWebsiteSessionTimeOutAndAuthenticationMode(bool PrevV4,string WebsiteId, bool RootDir, string VDirName, ref int SessionTimeout, ref string AuthenticationMode)
+        private bool DoGetWebsiteSessionTimeOutAndAuthenticationMode(bool PreV4,string WebsiteId, bool RootDir, string VDirName, ref int SessionTimeout, ref string AuthenticationMode)
         {
             using (ServerManager mgr = new ServerManager())
             {
@@ -653,7 +653,7 @@ namespace BelveTia.Instance.Utility
                 }
                 // there may not necessarily be session timeout or authentication mode information yet (if the existing website is blank)
                 // if none exists, use defaults of 20 minutes, and forms authentication.
-                if (PrevV4)
+                if (PreV4)
                 {
                     SessionTimeout = 20;
                     AuthenticationMode = "Forms";
@@ -662,12 +662,12 @@ namespace BelveTia.Instance.Utility
                         ConfigurationSection section=webConfig.GetSection("system.webServer/asp");
                         if (section != null)
                         {
-                            ConfigurationElement section2 = section.ChildElements["session"];
-                            if (section2 != null)
+                            ConfigurationElement sessionElement = section.ChildElements["session"];
+                            if (sessionElement != null)
                             {
                                 // The timeout is stored as "hh:mm:ss", so "00:30:00" gives 30
                                 // minutes. Seconds are dropped by the int cast.
-                                TimeSpan s = TimeSpan.Parse(section2["timeout"].ToString());
+                                TimeSpan s = TimeSpan.Parse(sessionElement["timeout"].ToString());
                                 SessionTimeout = (int)s.TotalMinutes;
                             }
                         }
@@ -708,7 +708,7 @@ namespace BelveTia.Instance.Utility
                     {
                         AuthenticationMode = "Forms";
                     }
-                    else if ((int)section["mode"] == 0 || (int)section["mode"] == 3)
+                    else if ((int)section["mode"] == (int)System.Web.Configuration.AuthenticationMode.None || (int)section["mode"] == (int)System.Web.Configuration.AuthenticationMode.Forms)
                     {
                         AuthenticationMode = "Forms";
                     }
@@ -1032,15 +1032,15 @@ namespace BelveTia.Instance.Utility
         {
             // Bindings is "scheme:address:port:host", as GetHttpBinding gives it.
             string scheme = Bindings[0].ToLowerInvariant();
-            string protocol = Bindings[2];
+            string port = Bindings[2];
             string hostname = Bindings[3];
             if (String.IsNullOrEmpty(hostname))
             {
                 hostname = "localhost";
             }
-            if (!String.IsNullOrEmpty(protocol) && String.Compare(protocol, scheme == "https" ? "443" : "80", StringComparison.OrdinalIgnoreCase) != 0)
+            if (!String.IsNullOrEmpty(port) && String.Compare(port, scheme == "https" ? "443" : "80", StringComparison.OrdinalIgnoreCase) != 0)
             {
-                hostname = hostname + ":" + protocol;
+                hostname = hostname + ":" + port;
             }
             if (RootDir)
             {
@@ -1103,7 +1103,7 @@ namespace BelveTia.Instance.Utility
             throw new ApplicationException(string.Format("Could not find site: {0}", WebsiteId));
         }
 
-        private void SetAspNet20(string WebsiteId, bool RootDir, string VDirName)
+        private void SetAspNet40(string WebsiteId, bool RootDir, string VDirName)
         {
             string sFrameworkRoot = null;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\.NETFramework"))
@@ -1168,9 +1168,9 @@ namespace BelveTia.Instance.Utility
             // Clears the SSL requirement on the HttpErrors folder, so the RequireSSL error page
             // configured above can still be reached over plain http.
             SetNoSSL(mgr, WebsiteId,RootDir, VDirName,"HttpErrors");            
-            // Runs aspnet_regiis from the v4.0.30319 folder despite the name, and waits for it to
-            // exit. Its exit code is not checked.
-            SetAspNet20(WebsiteId, RootDir, VDirName);
+            // Runs aspnet_regiis from the v4.0.30319 folder and waits for it to exit. Its exit code
+            // is not checked.
+            SetAspNet40(WebsiteId, RootDir, VDirName);
         }
         public static SectionDefinition RegisterSectionDefinition(
             Configuration config, string sectionPath)
@@ -1296,14 +1296,14 @@ namespace BelveTia.Instance.Utility
                     Modules.Add(RemoveElement);
                 }
                 // now manually add the elements we know are required for BelveTia
-                ConfigurationElement AddElement1 = Modules.CreateElement("add");
-                AddElement1["name"] = "PerformanceMonitorModule";
-                AddElement1["type"] = "BelveTia.Application.Utility.PerformanceMonitorModule,BelveTia.Application";
-                Modules.Add(AddElement1);
-                ConfigurationElement AddElement2 = Modules.CreateElement("add");
-                AddElement2["name"] = "CuteWebUI.UploadModule";
-                AddElement2["type"] = "CuteWebUI.UploadModule,CuteWebUI.AjaxUploader, Version=3.0.0.0, Culture=neutral, PublicKeyToken=bc00d4b0e43ec38d";
-                Modules.Add(AddElement2);
+                ConfigurationElement PerformanceMonitorElement = Modules.CreateElement("add");
+                PerformanceMonitorElement["name"] = "PerformanceMonitorModule";
+                PerformanceMonitorElement["type"] = "BelveTia.Application.Utility.PerformanceMonitorModule,BelveTia.Application";
+                Modules.Add(PerformanceMonitorElement);
+                ConfigurationElement UploadModuleElement = Modules.CreateElement("add");
+                UploadModuleElement["name"] = "CuteWebUI.UploadModule";
+                UploadModuleElement["type"] = "CuteWebUI.UploadModule,CuteWebUI.AjaxUploader, Version=3.0.0.0, Culture=neutral, PublicKeyToken=bc00d4b0e43ec38d";
+                Modules.Add(UploadModuleElement);
                 save = true;
             }
             if (save)
@@ -1328,7 +1328,7 @@ namespace BelveTia.Instance.Utility
         /// Returns the modules declared at the site root that are not also declared in
         /// applicationHost, keyed by module name.
         /// </summary>
-        private ModuleElements GetModulesToBeRemoved(ServerManager mgr, string WebSiteId)
+        private ModuleElements GetModulesToBeRemoved(ServerManager mgr, string WebsiteId)
         {
             // this method returns the modules collection, having removed any items that are in the root web configuration as well as in this one
             // this produces a list of <add /> elements to those that need to be removed because these will be inherited without us doing anything
@@ -1336,7 +1336,7 @@ namespace BelveTia.Instance.Utility
             ModuleElements ParentRootItems = GetModulesList(ParentRoot);
             // Passing RootDir true makes the null VDirName unused, so this reads the web
             // configuration at the site root.
-            ConfigurationElementCollection ParentSite = GetWebConfiguration(mgr,WebSiteId,true,null).GetSection("system.webServer/modules").GetCollection();
+            ConfigurationElementCollection ParentSite = GetWebConfiguration(mgr,WebsiteId,true,null).GetSection("system.webServer/modules").GetCollection();
             ModuleElements ParentSiteItems = GetModulesList(ParentSite);
             List<string> RemoveItems = new List<string>();
             // compare them going through the website modules checking for their existence in the full list
