@@ -266,7 +266,7 @@ namespace BelveTia.Instance.Utility
             RemoveExplicitAnonymousUser(WebsiteId, RootDir, VDirName);
             SetCommonProperties(WebsiteId, RootDir, VDirName, InstallPath, SessionTimeout, AuthenticationMode, UseSiteMinder);
             SetCustomError(WebsiteId, RootDir, VDirName, "403,4", @"HttpErrors/RequireSSL.aspx");
-            SetAspNet20(WebsiteId, RootDir, VDirName);
+            SetAspNet40(WebsiteId, RootDir, VDirName);
             SetNoReadPermission(WebsiteId, RootDir, VDirName, "DbConnection.udl");
             SetNoReadPermission(WebsiteId, RootDir, VDirName, "ReportingConnections");
             SetNoSSL(WebsiteId, RootDir, VDirName, "HttpErrors/RequireSSL.aspx");
@@ -293,7 +293,7 @@ namespace BelveTia.Instance.Utility
             RemoveExplicitAnonymousUser(WebsiteId, RootDir, VDirName);
             SetCommonProperties(WebsiteId, RootDir, VDirName, InstallPath, SessionTimeout, AuthenticationMode, UseSiteMinder);
             SetCustomError(WebsiteId, RootDir, VDirName, "403,4", @"HttpErrors/RequireSSL.aspx");
-            SetAspNet20(WebsiteId, RootDir, VDirName);
+            SetAspNet40(WebsiteId, RootDir, VDirName);
             SetNoReadPermission(WebsiteId, RootDir, VDirName, "DbConnection.udl");
             SetNoReadPermission(WebsiteId, RootDir, VDirName, "ReportingConnections");
             SetNoSSL(WebsiteId, RootDir, VDirName, "HttpErrors/RequireSSL.aspx");
@@ -414,8 +414,8 @@ namespace BelveTia.Instance.Utility
         {
             if (_MajorVersion >= 6)
             {
-                using (DirectoryEntry appPool = new DirectoryEntry(@"IIS://localhost/w3svc"))
-                    appPool.Invoke("EnableWebServiceExtension", "ASP.NET v4.0.30319");
+                using (DirectoryEntry w3svc = new DirectoryEntry(@"IIS://localhost/w3svc"))
+                    w3svc.Invoke("EnableWebServiceExtension", "ASP.NET v4.0.30319");
             }
         }
         public void SetWebPermissions(string WebsiteId, bool RootDir, string VDirName)
@@ -625,12 +625,12 @@ namespace BelveTia.Instance.Utility
             using (DirectoryEntry entry = new DirectoryEntry(GetMetabasePath(WebsiteId, RootDir, VDirName)))
             {
                 entry.Properties["Path"][0] = InstallPath;
-                entry.Properties["EnableDirBrowsing"][0] = (bool)false;
-                entry.Properties["AccessScript"][0] = (bool)true;
-                entry.Properties["AccessRead"][0] = (bool)true;
-                entry.Properties["AccessWrite"][0] = (bool)false;
-                entry.Properties["AccessExecute"][0] = (bool)false;
-                entry.Properties["EnableDefaultDoc"][0] = (bool)true;
+                entry.Properties["EnableDirBrowsing"][0] = false;
+                entry.Properties["AccessScript"][0] = true;
+                entry.Properties["AccessRead"][0] = true;
+                entry.Properties["AccessWrite"][0] = false;
+                entry.Properties["AccessExecute"][0] = false;
+                entry.Properties["EnableDefaultDoc"][0] = true;
                 entry.Properties["DefaultDoc"][0] = "Default.aspx";
                 entry.Properties["AspSessionTimeout"][0] = SessionTimeout.ToString();
 
@@ -638,16 +638,16 @@ namespace BelveTia.Instance.Utility
                 // which allows both. Forms authentication uses anonymous only, and every other
                 // mode falls back to NTLM only.
                 if (UseSiteMinder)
-                    entry.Properties["AuthFlags"][0] = (int)5;
+                    entry.Properties["AuthFlags"][0] = 5;
                 else if (string.Compare(AuthenticationMode, "Forms", StringComparison.OrdinalIgnoreCase) == 0)
-                    entry.Properties["AuthFlags"][0] = (int)1;
+                    entry.Properties["AuthFlags"][0] = 1;
                 else
-                    entry.Properties["AuthFlags"][0] = (int)4;
+                    entry.Properties["AuthFlags"][0] = 4;
 
                 entry.CommitChanges();
             }
         }
-        private void SetAspNet20(string WebsiteId, bool RootDir, string VDirName)
+        private void SetAspNet40(string WebsiteId, bool RootDir, string VDirName)
         {
             ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -765,7 +765,7 @@ namespace BelveTia.Instance.Utility
             {
                 using (DirectoryEntry web = FindOrCreateWebfile(folder, Filename))
                 {
-                    web.Properties["AccessRead"][0] = (bool)false;
+                    web.Properties["AccessRead"][0] = false;
                     web.CommitChanges();
                 }
             }
@@ -778,7 +778,7 @@ namespace BelveTia.Instance.Utility
             {
                 using (DirectoryEntry web = FindOrCreateWebfile(folder, Filename))
                 {
-                    web.Properties["AccessSSLFlags"][0] = (int)0;
+                    web.Properties["AccessSSLFlags"][0] = 0;
                     web.CommitChanges();
                 }
             }
